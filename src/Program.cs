@@ -38,11 +38,14 @@ namespace Account_Sync
         {
             Console.WriteLine("Updating accounts...");
 
+            // MYSQL_CONNECTION and SQL_CONNECTION point a site at its own servers; unset, the
+            // strings written here are used.
             var mysqlConnection =
-                new MySqlConnection(
+                new MySqlConnection(Environment.GetEnvironmentVariable("MYSQL_CONNECTION") ??
                     "Server=203.0.113.10;Database=forum_db;Uid=forum_user;Pwd=<mysql-password>;port=3306;");
             var sqlConnection =
-                new SqlConnection("Server=.\\SQLEXPRESS;Database=HK_Account;Uid=sa;Password=<sql-password>");
+                new SqlConnection(Environment.GetEnvironmentVariable("SQL_CONNECTION") ??
+                    "Server=.\\SQLEXPRESS;Database=HK_Account;Uid=sa;Password=<sql-password>");
 
             mysqlConnection.Open();
             sqlConnection.Open();
