@@ -48,7 +48,7 @@ namespace Account_Sync.Tests
             Assert.DoesNotContain("same_member", pass);
 
             // The timer kept firing; Enter ends the program.
-            program.Input.WriteLine();
+            program.StandardInput.WriteLine();
             Assert.True(program.WaitForExit(10000));
         }
 
@@ -95,8 +95,6 @@ namespace Account_Sync.Tests
                 };
                 Start();
             }
-
-            public StreamWriter Input => StandardInput;
 
             /// <summary>
             /// Reads the output of one pass, up to its "Accounts updated!".
