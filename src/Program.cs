@@ -11,6 +11,12 @@ namespace Account_Sync
     /// </summary>
     internal class Program
     {
+        /// <summary>
+        /// Held for a whole pass, so a pass that outlasts the ten seconds makes the next one wait
+        /// instead of both finding the same member missing and inserting it twice.
+        /// </summary>
+        private static readonly System.Threading.Lock PassLock = new System.Threading.Lock();
+
         private static void Main(string[] args)
         {
             Console.Title = "Alrotor :: Forum Sync :: Belrarex 2016";
@@ -36,14 +42,17 @@ namespace Account_Sync
         /// </summary>
         private static void UpdateTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            using var pass = PassLock.EnterScope();
             Console.WriteLine("Updating accounts...");
 
             // MYSQL_CONNECTION and SQL_CONNECTION point a site at its own servers; unset, the
-            // strings written here are used.
-            var mysqlConnection =
+            // strings written here are used. Both are disposed also when the pass throws (a
+            // database down), since the timer swallows the exception and the next pass opens new
+            // ones.
+            using var mysqlConnection =
                 new MySqlConnection(Environment.GetEnvironmentVariable("MYSQL_CONNECTION") ??
                     "Server=203.0.113.10;Database=forum_db;Uid=forum_user;Pwd=<mysql-password>;port=3306;");
-            var sqlConnection =
+            using var sqlConnection =
                 new SqlConnection(Environment.GetEnvironmentVariable("SQL_CONNECTION") ??
                     "Server=.\\SQLEXPRESS;Database=HK_Account;Uid=sa;Password=<sql-password>");
 
@@ -80,6 +89,10 @@ namespace Account_Sync
                         // SqlClient allows only one open reader per connection, so this reader
                         // must be closed before the same command runs the insert.
                         sqlReader.Close();
+                        // Both rows or neither: an account without its play-time row would be
+                        // found by later passes and never completed.
+                        using var transaction = sqlConnection.BeginTransaction();
+                        sqlCommand.Transaction = transaction;
 
                         sqlCommand.Parameters.Clear();
                         sqlCommand.CommandText =
@@ -109,6 +122,7 @@ namespace Account_Sync
                         sqlCommand.Parameters.AddWithValue("@dLogoutDate", DateTime.Now);
 
                         sqlCommand.ExecuteNonQuery();
+                        transaction.Commit();
 
                         Console.WriteLine("Added: {0}.", mysqlreader["members_seo_name"].ToString().Replace(" ", "_"));
                     }
@@ -165,8 +179,9 @@ namespace Account_Sync
                             Console.WriteLine("Updated salt: {0}.", mysqlreader["members_seo_name"].ToString().Replace(" ", "_"));
                         }
                     }
-                    catch
+                    catch (Exception exception)
                     {
+                        Console.WriteLine(exception.ToString());
                     }
                 }
 

@@ -4,6 +4,7 @@ namespace Account_Sync.Tests
     using System.Diagnostics;
     using System.IO;
     using System.Text;
+    using System.Threading;
     using Microsoft.Data.Sqlite;
     using MySql.Data.MySqlClient;
     using Xunit;
@@ -52,6 +53,47 @@ namespace Account_Sync.Tests
             Assert.True(program.WaitForExit(10000));
         }
 
+        [Fact]
+        public void PassThatFailsClosesItsForumConnection()
+        {
+            // The account database's folder doesn't exist, so every pass fails after opening the
+            // forum's connection.
+            using var program = new SyncProcess("Database=missing/HK_Account");
+            for (var pass = 0; pass < 3; pass++)
+            {
+                Assert.Equal("Updating accounts...", program.StandardOutput.ReadLine());
+            }
+
+            // Only the program's one pooled connection stays open.
+            MySqlConnection.ClearAllPools();
+            using var connection = new MySqlConnection(Environment.GetEnvironmentVariable("MYSQL_CONNECTION"));
+            connection.Open();
+            var command = new MySqlCommand(
+                "SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE USER = 'forum_user' AND ID <> CONNECTION_ID()",
+                connection);
+            Assert.Equal(1L, command.ExecuteScalar());
+        }
+
+        [Fact]
+        public void PassThatOutlastsTheIntervalIsNotOverlappedByTheNext()
+        {
+            Member(106, "slow member", null, null);
+
+            using var program = new SyncProcess();
+            using (var database = program.Database())
+            {
+                // Holding the account database keeps the first pass waiting past the next tick.
+                database.Open();
+                new SqliteCommand("BEGIN EXCLUSIVE", database).ExecuteNonQuery();
+                Assert.Equal("Updating accounts...", program.StandardOutput.ReadLine());
+                Thread.Sleep(12000);
+            }
+
+            var pass = program.ReadPass();
+            Assert.DoesNotContain("Updating accounts...", pass);
+            Assert.Contains("Added: slow_member.", pass);
+        }
+
         /// <summary>
         /// Writes a forum member, replacing any row left with the same id.
         /// </summary>
@@ -77,7 +119,7 @@ namespace Account_Sync.Tests
         {
             private readonly string folder = Directory.CreateTempSubdirectory("account_sync").FullName;
 
-            public SyncProcess()
+            public SyncProcess(string sqlConnection = null)
             {
                 using (var connection = Database())
                 {
@@ -91,7 +133,8 @@ namespace Account_Sync.Tests
                 {
                     WorkingDirectory = folder,
                     RedirectStandardInput = true,
-                    RedirectStandardOutput = true
+                    RedirectStandardOutput = true,
+                    Environment = { ["SQL_CONNECTION"] = sqlConnection }
                 };
                 Start();
             }
@@ -141,7 +184,7 @@ namespace Account_Sync.Tests
                 Directory.Delete(folder, true);
             }
 
-            private SqliteConnection Database()
+            public SqliteConnection Database()
             {
                 return new SqliteConnection("Data Source=" + Path.Combine(folder, "HK_Account.db") + ";Pooling=False");
             }

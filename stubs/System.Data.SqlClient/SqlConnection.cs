@@ -19,7 +19,7 @@ namespace System.Data.SqlClient
 
         public override SqliteCommand CreateCommand()
         {
-            return new SqlCommand { Connection = this };
+            return new SqlCommand { Connection = this, CommandTimeout = DefaultTimeout, Transaction = Transaction };
         }
     }
 
@@ -28,6 +28,15 @@ namespace System.Data.SqlClient
     /// </summary>
     public class SqlCommand : SqliteCommand
     {
+        /// <summary>
+        /// As in SqlClient, a transaction that has been committed or rolled back counts as none.
+        /// </summary>
+        public override SqliteTransaction Transaction
+        {
+            get => base.Transaction?.Connection == null ? null : base.Transaction;
+            set => base.Transaction = value;
+        }
+
         public override string CommandText
         {
             get => base.CommandText;
