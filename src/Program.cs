@@ -1,9 +1,8 @@
-using System.Timers;
-
 namespace Account_Sync
 {
     using System;
     using System.Data.SqlClient;
+    using System.Timers;
     using MySql.Data.MySqlClient;
 
     /// <summary>
